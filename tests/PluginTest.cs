@@ -18,7 +18,7 @@ using Xunit;
 // test resets it and the tests run one at a time.
 public abstract class PluginTest : IDisposable
 {
-    protected static readonly string ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", BatterySquatPlugin.Guid + ".cfg");
+    private static readonly string ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", BatterySquatPlugin.Guid + ".cfg");
     protected readonly StringWriter Log = new StringWriter();
     protected Game Game;
     private readonly TextWriter console = Console.Out;
