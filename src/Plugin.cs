@@ -442,11 +442,12 @@ namespace BatterySquat
         // 供 Patch 类调用：客机向主机发充能请求
         internal static void RaiseChargeRequest(ItemBattery battery, float staminaCost)
         {
-            if (!CfgAllowClientCharge.Value || battery == null) return;
-            if (!HostSupportsCharge()) return;   // 主机不支持 → 不发事件（体力已在调用前补扣，silent mode 也会跳过）
-            if (!PhotonNetwork.InRoom) return;
+            // Stamina was spent before the call, so each early return gives it back.
+            if (!CfgAllowClientCharge.Value || battery == null) { RefundStamina(staminaCost); return; }
+            if (!HostSupportsCharge()) { RefundStamina(staminaCost); return; }   // 主机不支持 → 不发事件（silent mode 也会跳过）
+            if (!PhotonNetwork.InRoom) { RefundStamina(staminaCost); return; }
             PhotonView pv = battery.GetComponent<PhotonView>();
-            if (pv == null) return;
+            if (pv == null) { RefundStamina(staminaCost); return; }
             PendingCharge.Set(pv.ViewID, staminaCost);
             SendChargeRequestEvent(pv.ViewID);
         }

@@ -33,6 +33,18 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
+    public void ClientWithAllowClientChargeOffSendsNoRequestAndKeepsItsStamina()
+    {
+        List<EventData> host = Room(false, "[Multiplayer]\nAllow Client Charge = false\n");
+        Send(143, ReceiverGroup.Others, 1);
+        Pump(0f);
+        Play(0f, "grab", "crouch");
+        Pump(0f);
+        Assert.Equal(0, Count(host, 140));
+        Assert.Equal(100f, Game.Player.EnergyCurrent);
+    }
+
+    [Fact]
     public void ALostReceiptIsRetriedOnceThenRefundedAndALateOneRefundsNothing()
     {
         List<EventData> host = Room(pluginIsHost: false);
