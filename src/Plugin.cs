@@ -323,14 +323,14 @@ namespace BatterySquat
             try
             {
                 if (photonEvent == null) return;
-                byte rc = EffectiveEventCode();
-                byte rr = ChargeEventReceipt();
-                byte hp = ChargeEventProbe();
-                byte hh = ChargeEventHello();
-                if (photonEvent.Code == rc) HandleChargeRequest(photonEvent);
-                else if (photonEvent.Code == rr) HandleChargeReceipt(photonEvent);
-                else if (photonEvent.Code == hp) HandleHostProbe(photonEvent);
-                else if (photonEvent.Code == hh) HandleHostHello(photonEvent);
+                byte requestCode = EffectiveEventCode();
+                byte receiptCode = ChargeEventReceipt();
+                byte probeCode = ChargeEventProbe();
+                byte helloCode = ChargeEventHello();
+                if (photonEvent.Code == requestCode) HandleChargeRequest(photonEvent);
+                else if (photonEvent.Code == receiptCode) HandleChargeReceipt(photonEvent);
+                else if (photonEvent.Code == probeCode) HandleHostProbe(photonEvent);
+                else if (photonEvent.Code == helloCode) HandleHostHello(photonEvent);
             }
             catch (Exception e)
             {
