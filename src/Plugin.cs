@@ -352,16 +352,16 @@ namespace BatterySquat
         {
             // Only clients record hellos. The host's own hello must not refresh client-side state.
             if (SemiFunc.IsMasterClientOrSingleplayer()) return;  // 主机自己别处理心跳
-            int pv = 0;
-            object[] pd = photonEvent.CustomData as object[];
-            if (pd != null && pd.Length >= 1) { try { pv = Convert.ToInt32(pd[0]); } catch (Exception) { pv = 0; } }
+            int protocolVersion = 0;
+            object[] data = photonEvent.CustomData as object[];
+            if (data != null && data.Length >= 1) { try { protocolVersion = Convert.ToInt32(data[0]); } catch (Exception) { protocolVersion = 0; } }
             // Any version is accepted. A hello only needs to prove that the host runs the mod.
-            hostProtocolVersion = pv;  // 仅记录，不再用于拒绝（版本跨时间差>8s 会误判无装）
+            hostProtocolVersion = protocolVersion;  // 仅记录，不再用于拒绝（版本跨时间差>8s 会误判无装）
             hostHelloStamp = Time.unscaledTime;
             probeFailCount = 0;          // 收到心跳 = 检测到主机装有 → 立即恢复
             silentMode = false;
             warnedMissingHost = false;
-            if (CfgVerbose.Value) Log.LogInfo("Host hello received, protocol=" + pv + " (accepted regardless of version).");
+            if (CfgVerbose.Value) Log.LogInfo("Host hello received, protocol=" + protocolVersion + " (accepted regardless of version).");
         }
 
         // 主机端：校验 viewID → ReceiveCharge → 回执
