@@ -263,7 +263,7 @@ namespace BatterySquat
 
             if (CfgVerbose.Value)
             {
-                Log.LogInfo($"[{PluginName}] 实际使用事件码 {effectiveCode}~{(byte)(effectiveCode + 3)}（请求 / 回执 / 探测 / 心跳）。");
+                Log.LogInfo($"[{PluginName}] 实际使用事件码 {effectiveCode}~{effectiveCode + 3}（请求 / 回执 / 探测 / 心跳）。");
             }
             return effectiveCode;
         }
